@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace TicketPrinterUtil
+{
+    public class IniReader
+    {
+        private Dictionary<string, string> values;
+
+        public IniReader(string[] lines)
+        {
+            values = lines.Where(line => !String.IsNullOrEmpty(line) && !line.StartsWith("#", StringComparison.Ordinal))
+                .Select(line => line.Split(new char[] { '=' }, 2))
+                .ToDictionary(parts => parts[0].Trim().ToLowerInvariant(), parts => (parts.Length > 1) ? parts[1].Trim() : null);
+        }
+
+        public string GetValue(string name, string defaultValue = null)
+        {
+            if (name == null)
+                return defaultValue;
+
+            if (values != null && values.ContainsKey(name.ToLowerInvariant()))
+                return values[name.ToLowerInvariant()];
+
+            return defaultValue;
+        }
+    }
+}

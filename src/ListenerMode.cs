@@ -1,0 +1,8 @@
+namespace TicketPrinterUtil
+{
+    public enum ListenerMode
+    {
+        Legacy,
+        V2,
+    }
+}
