@@ -56,14 +56,15 @@ namespace TicketPrinterUtil
         private void ParseConfigLines(String[] fileLines)
         {
             var reader = new IniReader(fileLines);
-            var logFile = reader.GetValue("logFilePath", DEFAULT_LOG_FILE);
+            var logFile = reader.GetValue("logFile", DEFAULT_LOG_FILE);
             var disableLog = ParseBool(reader.GetValue("disableLog", "true"));
             var addToStartup = ParseBool(reader.GetValue("addToStartup", "false"));
-            var debug = ParseBool(reader.GetValue("debugMode", "false"));
+            var debug = ParseBool(reader.GetValue("debug", "false"));
             var printerName = reader.GetValue("printerName");
             var listenerMode = ParseListenerMode(reader.GetValue("listenerMode", "V2"));
             var setupCodepage = ParseBool(reader.GetValue("setupCodepage", "true"));
             var openDrawer = ParseBool(reader.GetValue("openDrawer", "true"));
+            var codepage = Int32.Parse(reader.GetValue("codepage", "0"));
 
             LogFile = logFile;
             DisableLog = disableLog;
@@ -73,6 +74,7 @@ namespace TicketPrinterUtil
             AddToStartup = addToStartup;
             SetupCodepage = setupCodepage;
             OpenDrawer = openDrawer;
+            Codepage = codepage;
         }
 
         private static bool ParseBool(string value)
