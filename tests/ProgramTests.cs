@@ -25,10 +25,9 @@ namespace TicketPrinterUtil.Tests
         {
             var icon = new System.Drawing.Icon(typeof(Program).Assembly.GetManifestResourceStream("TicketPrinterUtil.favicon.ico"));
             typeof(Program).GetField("icon", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, icon);
-            Call("CreateNotifyIcon");
             var startupFile = (string)Call("GetStartupFile");
             File.Delete(startupFile);
-            Call("UpdateContextMenu");
+            Call("CreateNotifyIcon");
 
             MenuItem("Arrancar automáticamente").PerformClick();
 
