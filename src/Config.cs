@@ -57,14 +57,14 @@ namespace TicketPrinterUtil
         {
             var reader = new IniReader(fileLines);
             var logFile = reader.GetValue("logFile", DEFAULT_LOG_FILE);
-            var disableLog = ParseBool(reader.GetValue("disableLog", "true"));
-            var addToStartup = ParseBool(reader.GetValue("addToStartup", "false"));
-            var debug = ParseBool(reader.GetValue("debug", "false"));
+            var disableLog = ParseBool(reader.GetValue("disableLog"), true);
+            var addToStartup = ParseBool(reader.GetValue("addToStartup"), false);
+            var debug = ParseBool(reader.GetValue("debug"), false);
             var printerName = reader.GetValue("printerName");
             var listenerMode = ParseListenerMode(reader.GetValue("listenerMode", "V2"));
-            var setupCodepage = ParseBool(reader.GetValue("setupCodepage", "true"));
-            var openDrawer = ParseBool(reader.GetValue("openDrawer", "true"));
-            var codepage = Int32.Parse(reader.GetValue("codepage", "0"));
+            var setupCodepage = ParseBool(reader.GetValue("setupCodepage"), true);
+            var openDrawer = ParseBool(reader.GetValue("openDrawer"), true);
+            var codepage = Int32.TryParse(reader.GetValue("codepage"), out int parsedCodepage) ? parsedCodepage : 0;
 
             LogFile = logFile;
             DisableLog = disableLog;
@@ -77,10 +77,10 @@ namespace TicketPrinterUtil
             Codepage = codepage;
         }
 
-        private static bool ParseBool(string value)
+        private static bool ParseBool(string value, bool defaultValue)
         {
             if (String.IsNullOrEmpty(value))
-                throw new ArgumentException();
+                return defaultValue;
 
             return value.Trim().ToLowerInvariant() != "false";
         }
@@ -126,6 +126,7 @@ namespace TicketPrinterUtil
                 "setupCodepage",
                 "codepage",
                 "openDrawer",
+                "addToStartup",
             };
 
             var dict = new Dictionary<string, string>()
@@ -138,6 +139,7 @@ namespace TicketPrinterUtil
                 ["setupCodepage"] = (String.Format("{0}", SetupCodepage)).ToLowerInvariant(),
                 ["codepage"] = (String.Format("{0}", Codepage)).ToLowerInvariant(),
                 ["openDrawer"] = (String.Format("{0}", OpenDrawer)).ToLowerInvariant(),
+                ["addToStartup"] = (String.Format("{0}", AddToStartup)).ToLowerInvariant(),
             };
 
             var sb = new StringBuilder();

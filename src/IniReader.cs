@@ -10,9 +10,10 @@ namespace TicketPrinterUtil
 
         public IniReader(string[] lines)
         {
-            values = lines.Where(line => !String.IsNullOrEmpty(line) && !line.StartsWith("#", StringComparison.Ordinal))
+            values = lines.Where(line => !String.IsNullOrWhiteSpace(line) && !line.StartsWith("#", StringComparison.Ordinal))
                 .Select(line => line.Split(new char[] { '=' }, 2))
-                .ToDictionary(parts => parts[0].Trim().ToLowerInvariant(), parts => (parts.Length > 1) ? parts[1].Trim() : null);
+                .GroupBy(parts => parts[0].Trim().ToLowerInvariant(), parts => (parts.Length > 1) ? parts[1].Trim() : null)
+                .ToDictionary(group => group.Key, group => group.Last());
         }
 
         public string GetValue(string name, string defaultValue = null)

@@ -82,8 +82,10 @@ namespace TicketPrinterUtil
                 int dwCount = bytes.Length;
                 IntPtr pUnmanagedBytes = Marshal.AllocCoTaskMem(dwCount);
                 Marshal.Copy(bytes, 0, pUnmanagedBytes, dwCount);
-                SendBytesToPrinter(szPrinterName, pUnmanagedBytes, dwCount);
+                bool bSuccess = SendBytesToPrinter(szPrinterName, pUnmanagedBytes, dwCount);
                 Marshal.FreeCoTaskMem(pUnmanagedBytes);
+                if (!bSuccess)
+                    throw new ApplicationException("Printing Error");
                 return true;
             }
             catch (Exception ex)

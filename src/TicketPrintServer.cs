@@ -19,6 +19,8 @@ namespace TicketPrinterUtil
         public static int Port { get; set; }
         public static Config Config { get; set; }
 
+        private static Task printQueue = Task.CompletedTask;
+
         public static void StartListening(Config config)
         {
             Config = config;
@@ -29,7 +31,7 @@ namespace TicketPrinterUtil
         // preflight requests are made for POST requests because of content-type.
         private static void RunLegacy()
         {
-            TcpListener listener = new TcpListener(IPAddress.Any, Port);
+            TcpListener listener = new TcpListener(IPAddress.Loopback, Port);
             listener.Start();
 
             while (true)
@@ -105,7 +107,7 @@ namespace TicketPrinterUtil
                 }
                 catch
                 {
-                    listener = new TcpListener(IPAddress.Any, Port);
+                    listener = new TcpListener(IPAddress.Loopback, Port);
                     listener.Start();
                 }
             }
@@ -169,6 +171,11 @@ namespace TicketPrinterUtil
                     {
                         Logger.Write("Received " + method + " request, ignoring.");
                     }
+                    else if (!IPAddress.IsLoopback(request.RemoteEndPoint.Address))
+                    {
+                        Logger.Write("Received request from " + request.RemoteEndPoint + ", ignoring.");
+                        context.Response.StatusCode = 403;
+                    }
                     else
                     {
                         var path = request.Url.LocalPath;
@@ -195,7 +202,7 @@ namespace TicketPrinterUtil
 
                             Logger.Write("Received request, data parameter: " + decodedData);
 
-                            Task.Factory.StartNew(() =>
+                            printQueue = printQueue.ContinueWith(task =>
                             {
                                 ProcessRequestData(decodedData);
                             });
@@ -258,7 +265,7 @@ namespace TicketPrinterUtil
             char[] chrBufferBytes = new char[intBufferSize];
 
             intRecieve = intBufferSize;
-            while (intRecieve == intBufferSize)
+            while (intRecieve > 0 && !sbRecieve.ToString().Contains("\r\n\r\n"))
             {
                 intRecieve = objReader.Read(chrBufferBytes, 0, intBufferSize);
                 sbRecieve.Append(chrBufferBytes, 0, intRecieve);

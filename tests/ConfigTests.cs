@@ -5,6 +5,8 @@ namespace TicketPrinterUtil.Tests
 {
     public class ConfigTests
     {
+        private static readonly string IniFile = Path.Combine(Path.GetDirectoryName(typeof(Config).Assembly.Location), "TicketPrinterUtil.ini");
+
         [Fact]
         public void SavedSettingsLoadBack()
         {
@@ -18,8 +20,8 @@ namespace TicketPrinterUtil.Tests
                 SetupCodepage = false,
                 Codepage = 16,
                 OpenDrawer = false,
+                AddToStartup = true,
             };
-            var file = Path.Combine(Path.GetDirectoryName(typeof(Config).Assembly.Location), "TicketPrinterUtil.ini");
 
             try
             {
@@ -27,17 +29,38 @@ namespace TicketPrinterUtil.Tests
                 var loaded = Config.Load();
 
                 Assert.Equal(saved.Serialize(), loaded.Serialize());
+                Assert.True(loaded.AddToStartup);
             }
             finally
             {
-                File.Delete(file);
+                File.Delete(IniFile);
             }
         }
 
         [Fact]
-        public void IniReaderSkipsCommentsAndEmptyLinesAndIgnoresKeyCase()
+        public void EmptyMissingOrBadValuesTakeTheDefaults()
         {
-            var reader = new IniReader(new[] { "# printerName = Comentario", "", "PrinterNAME = Ticket" });
+            File.WriteAllLines(IniFile, new[] { "debug =", "openDrawer", "setupCodepage = ", "codepage = dos" });
+
+            try
+            {
+                var loaded = Config.Load();
+
+                Assert.False(loaded.Debug);
+                Assert.True(loaded.OpenDrawer);
+                Assert.True(loaded.SetupCodepage);
+                Assert.Equal(0, loaded.Codepage);
+            }
+            finally
+            {
+                File.Delete(IniFile);
+            }
+        }
+
+        [Fact]
+        public void IniReaderSkipsCommentsAndBlankLinesIgnoresKeyCaseAndKeepsTheLastValue()
+        {
+            var reader = new IniReader(new[] { "# printerName = Comentario", "", "  ", "printerName = Viejo", "\t", "PrinterNAME = Ticket" });
 
             Assert.Equal("Ticket", reader.GetValue("printerName"));
             Assert.Equal("x", reader.GetValue("# printerName", "x"));

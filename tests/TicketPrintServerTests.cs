@@ -65,21 +65,23 @@ namespace TicketPrinterUtil.Tests
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
         }
 
-        private static void GetV2(string query)
+        private static void GetV2(string query, string host = "127.0.0.1")
         {
             using (var client = new WebClient())
             {
-                client.DownloadString(String.Format("http://127.0.0.1:{0}/{1}", V2Port, query));
+                client.DownloadString(String.Format("http://{0}:{1}/{2}", host, V2Port, query));
             }
         }
 
-        private static string GetLegacy(string data)
+        private static string GetLegacy(string data, int length = 0, string host = "127.0.0.1")
         {
-            using (var client = new TcpClient("127.0.0.1", LegacyPort))
+            using (var client = new TcpClient(host, LegacyPort) { ReceiveTimeout = 5000 })
             using (var stream = client.GetStream())
             {
-                var request = Encoding.ASCII.GetBytes(String.Format("GET /?data={0}&disableChe=1 HTTP/1.1\r\nHost: localhost\r\n\r\n", data));
-                stream.Write(request, 0, request.Length);
+                var request = String.Format("GET /?data={0}&disableChe=1 HTTP/1.1\r\nHost: localhost\r\n", data);
+                var padding = length > 0 ? "X: ".PadRight(length - request.Length - 4, 'x') + "\r\n" : "";
+                var bytes = Encoding.ASCII.GetBytes(request + padding + "\r\n");
+                stream.Write(bytes, 0, bytes.Length);
                 return new StreamReader(stream).ReadToEnd();
             }
         }
@@ -102,6 +104,22 @@ namespace TicketPrinterUtil.Tests
             GetV2("?data=" + Uri.EscapeDataString(Base64(Text)));
 
             Assert.Equal(FullTicket, Printed(file, FullTicket.Length));
+        }
+
+        [Fact]
+        public void OtherHostsCannotPrint()
+        {
+            var file = NewPrinter();
+            var address = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                .SelectMany(card => card.GetIPProperties().UnicastAddresses).Select(unicast => unicast.Address)
+                .First(ip => ip.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(ip)).ToString();
+
+            var refused = Assert.Throws<WebException>(() => GetV2("?data=" + Base64("Hola"), address));
+            Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)refused.Response).StatusCode);
+            Assert.Throws<SocketException>(() => GetLegacy(Base64("Hola"), 0, address));
+            Thread.Sleep(500);
+
+            Assert.False(File.Exists(file));
         }
 
         [Fact]
@@ -145,6 +163,18 @@ namespace TicketPrinterUtil.Tests
 
             Assert.StartsWith("HTTP/1.1 200 OK", answer);
             Assert.Equal(FullTicket, File.ReadAllBytes(file));
+        }
+
+        [Fact]
+        public void LegacyReadsRequestsOfWholeBuffersAndDoesNotAnswerOkWhenPrintingFails()
+        {
+            var file = NewPrinter();
+
+            Assert.StartsWith("HTTP/1.1 200 OK", GetLegacy(Base64(Text), 1024));
+            Assert.Equal(FullTicket, File.ReadAllBytes(file));
+
+            TicketPrinter.PrinterName = "falta/Ticket";
+            Assert.Equal("", GetLegacy(Base64(Text)));
         }
 
         [Fact]
