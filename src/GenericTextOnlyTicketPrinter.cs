@@ -5,7 +5,7 @@ namespace TicketPrinterUtil
 {
     internal sealed class GenericTextOnlyTicketPrinter : ITicketPrinter
     {
-        string defaultPrinterName;
+        string printerName;
         private const char Escape = (char)27;
         private const char LineFeed = (char)10;
         private const char CarriageReturn = (char)13;
@@ -13,23 +13,23 @@ namespace TicketPrinterUtil
 
         public GenericTextOnlyTicketPrinter() 
         {
-            defaultPrinterName = new PrinterSettings().PrinterName;
+            printerName = new PrinterSettings().PrinterName;
         }
     
         public GenericTextOnlyTicketPrinter(string printerName)
         {
-            defaultPrinterName = printerName;
+            this.printerName = printerName;
         }
 
         public void PrintLine(string line)
         {
-            RawPrinterHelper.SendStringToPrinter(defaultPrinterName, line);
+            RawPrinterHelper.SendStringToPrinter(printerName, line);
             SendCommands(LineFeed, CarriageReturn);
         }
 
         public void Print(string text)
         {
-            RawPrinterHelper.SendStringToPrinter(defaultPrinterName, text);
+            RawPrinterHelper.SendStringToPrinter(printerName, text);
         }
 
         public void PartialCut()
@@ -75,7 +75,7 @@ namespace TicketPrinterUtil
                 bytes[i] = (byte)commands[i];
             }
 
-            RawPrinterHelper.SendManagedBytesToPrinter(defaultPrinterName, bytes);
+            RawPrinterHelper.SendManagedBytesToPrinter(printerName, bytes);
         }
     }
 }
