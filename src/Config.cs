@@ -24,10 +24,10 @@ namespace TicketPrinterUtil
         public bool OpenDrawer { get; set; } = true;
         public int Port { get; set; } = DEFAULT_PORT;
 
-        private static string GetFile(bool getSecure)
+        private static string GetFile(bool localAppData)
         {
             string directory;
-            if (getSecure)
+            if (localAppData)
                 directory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             else
                 directory = Path.GetDirectoryName(typeof(Config).Assembly.Location);
