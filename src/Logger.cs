@@ -9,13 +9,11 @@ namespace TicketPrinterUtil
         public static string LogPath { get; private set; }
         public static bool DisableLog { get; set; } = false;
 
-        private static readonly string NL;
-        private static readonly string DEFAULT_LOG_FILE;
+        private static readonly string NL = Environment.NewLine;
+        private const string DEFAULT_LOG_FILE = "TicketPrinterUtil.log";
 
         static Logger()
         {
-            NL = Environment.NewLine;
-            DEFAULT_LOG_FILE = "TicketPrinterUtil.log";
             InitLogPath();
         }
 
